@@ -1,0 +1,11 @@
+namespace update
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+
+            Update.CheckUpdate();
+        }
+    }
+}
