@@ -2,10 +2,11 @@ namespace update
 {
     class Program
     {
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
 
             Update.CheckUpdate();
+            return Update.exitCode;
         }
     }
 }

@@ -9,8 +9,8 @@ namespace update
 {
     public static class Update
     {
-        private const string runpos = @"C:\runpos\";
-        private const string webSrc = @"http://203.0.113.10/pos/update/";
+        private static readonly string runpos = Environment.GetEnvironmentVariable("RUNPOS") ?? @"C:\runpos\";
+        private static readonly string webSrc = Environment.GetEnvironmentVariable("WEBSRC") ?? @"http://203.0.113.10/pos/update/";
         public static int exitCode = 0;
 
         public static void CheckUpdate()
