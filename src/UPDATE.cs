@@ -76,15 +76,16 @@ namespace update
         static bool checkMD5file(string f, string rMD5)
         {
             Console.Write("md5 for " + f +": ");
-            byte[] retVal;
+            byte[] retVal = new byte[0];
 
-            using(MD5 md5 = MD5.Create())
-            {
-                using (FileStream stream = File.OpenRead(runpos + f))
+            if (File.Exists(runpos + f))
+                using(MD5 md5 = MD5.Create())
                 {
-                    retVal = md5.ComputeHash(stream);
+                    using (FileStream stream = File.OpenRead(runpos + f))
+                    {
+                        retVal = md5.ComputeHash(stream);
+                    }
                 }
-            }
 
             var l = ToHex(retVal, false);
             Console.Write("remote (" + rMD5 +"), source (" + l + ") ");
@@ -120,13 +121,19 @@ namespace update
             Console.ForegroundColor = ConsoleColor.Green;
             Console.WriteLine("     Download new " + f);
             Console.ResetColor();
-            File.Copy(runpos + f, runpos + f + ".bak", true);
+            if (File.Exists(runpos + f))
+                File.Copy(runpos + f, runpos + f + ".bak", true);
 
             using(WebClient wclient = new WebClient())
             {
-                wclient.DownloadFile(webSrc + f, runpos + f);
+                wclient.DownloadFile(webSrc + f, runpos + f + ".new");
             }
-            exitCode = 2;
+
+            if (checkMD5file(f + ".new", getMD5Server(f)))
+            {
+                File.Move(runpos + f + ".new", runpos + f, true);
+                exitCode = 2;
+            }
         }
 
         static void stopPos()

@@ -56,13 +56,22 @@ namespace update.tests
     public class UpdateJobTests
     {
         [Fact]
-        public async Task DownloadsOnlyChangedFileKeepsBackupAndAsksReboot()
+        public async Task DownloadsChangedOrMissingFilesThatMatchTheirHashKeepsBackupAndAsksReboot()
         {
             string runpos = Runner.Folder("old pos", "server", "ini");
-            var (code, output) = await Runner.Run(runpos, Runner.Folder("new pos", "server", "ini"));
+            File.Delete(runpos + "localserver.exe");
+            string server = Runner.Folder("new pos", "server", "new ini");
+            var run = Runner.Run(runpos, server);
+            // config.ini changes on the server after its .md5 (written last for runpos.exe) is published
+            while (!File.Exists(server + "runpos.exe.md5"))
+                await Task.Delay(100);
+            File.WriteAllText(server + "config.ini", "corrupt ini");
+            var (code, output) = await run;
             Assert.Equal("new pos", File.ReadAllText(runpos + "runpos.exe"));
             Assert.Equal("old pos", File.ReadAllText(runpos + "runpos.exe.bak"));
+            Assert.Equal("server", File.ReadAllText(runpos + "localserver.exe"));
             Assert.False(File.Exists(runpos + "localserver.exe.bak"));
+            Assert.Equal("ini", File.ReadAllText(runpos + "config.ini"));
             Assert.Equal(2, code);
             Assert.Contains("taskkill /F /IM runpos.exe", output);
             Assert.Contains("cmd /C shutdown -r -f -t 30", output);
