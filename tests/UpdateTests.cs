@@ -62,7 +62,7 @@ namespace update.tests
             File.Delete(runpos + "localserver.exe");
             string server = Runner.Folder("new pos", "server", "new ini");
             var run = Runner.Run(runpos, server);
-            // config.ini changes on the server after its .md5 (written last for runpos.exe) is published
+            // config.ini changes on the server after its .md5 is written (the stub writes runpos.exe.md5 last)
             while (!File.Exists(server + "runpos.exe.md5"))
                 await Task.Delay(100);
             File.WriteAllText(server + "config.ini", "corrupt ini");
