@@ -15,24 +15,24 @@ namespace update
 
         public static void CheckUpdate()
         {
-            bool progExists = false;
-            bool configExists = false;
-            bool progExists2 = false;
+            bool runposChanged = false;
+            bool configChanged = false;
+            bool localserverChanged = false;
             stopPos();
 
             if (!checkMD5file("runpos.exe", getMD5Server("runpos.exe")))
             {
-                progExists = true;
+                runposChanged = true;
             }
 
             if (!checkMD5file("localserver.exe", getMD5Server("localserver.exe")))
             {
-                progExists2 = true;
+                localserverChanged = true;
             }
 
             if (!checkMD5file("config.ini", getMD5Server("config.ini")))
             {
-                configExists = true;
+                configChanged = true;
             }
 
             // random time wait
@@ -46,17 +46,17 @@ namespace update
                 currentTime++;
             } while (currentTime < waitValue);
 
-            if (progExists)
+            if (runposChanged)
             {
                 updateFile("runpos.exe");
             }
 
-            if (progExists2)
+            if (localserverChanged)
             {
                 updateFile("localserver.exe");
             }
 
-            if (configExists)
+            if (configChanged)
             {
                 updateFile("config.ini");
             }
