@@ -64,12 +64,11 @@ namespace update
             rebootPos();
         }
 
-        static string getMD5Server(string File)
+        static string getMD5Server(string f)
         {
             using(WebClient webClient = new WebClient())
             {
-                string str = webClient.DownloadString(webSrc + File+ ".md5").TrimEnd('\n').TrimEnd('\r');
-                return str;
+                return webClient.DownloadString(webSrc + f + ".md5").TrimEnd('\n').TrimEnd('\r');
             }
         }
 
