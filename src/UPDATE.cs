@@ -86,10 +86,10 @@ namespace update
                     }
                 }
 
-            var l = ToHex(retVal, false);
-            Console.Write("remote (" + rMD5 +"), source (" + l + ") ");
+            var lMD5 = ToHex(retVal, false);
+            Console.Write("remote (" + rMD5 +"), source (" + lMD5 + ") ");
 
-            if (rMD5 == l)
+            if (rMD5 == lMD5)
             {
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console.WriteLine("OK");
